@@ -36,3 +36,12 @@ colonist.Drafted = true;
 Console.WriteLine("Drafted colonist under fire: " + Describe(SuppressionUtility.GetRunForCoverJob(colonist)));
 Console.WriteLine("Idle raider under fire: " + Describe(SuppressionUtility.GetRunForCoverJob(raider)));
 Console.WriteLine("Hunker down: " + Describe(JobMaker.MakeJob(CE_JobDefOf.HunkerDown, raider.Position)));
+
+var gunner = new Pawn { Faction = colonist.Faction };
+var gun = new Thing { def = rifle.def };
+gun.comps.Add(new CompAmmoUser { Props = new CompProperties_AmmoUser { magazineSize = 30, ammoSet = new AmmoSetDef { ammoTypes = { new AmmoLink { ammo = ammo } } } } });
+gunner.equipment.Primary = gun;
+gunner.comps.Add(new CompInventory { capacity = 200, container = { new Thing { def = ammo, stackCount = 30 } } });
+map.Spawn(gunner, new IntVec3(2, 0));
+LoadoutSlot slot = new JobGiver_UpdateLoadout().GetPrioritySlot(gunner, out var priority, out Thing closest, out int count, out Pawn carrier);
+Console.WriteLine($"Gunner carrying 30 rounds: slot of {slot.count} {slot.thingDef}, picks up {count} from the stack of {closest} ({priority}), carried by the colonist: {carrier == colonist}");

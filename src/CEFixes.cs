@@ -73,6 +73,7 @@ namespace CEFixes
             h = jobgiver_updateloadout.GetMethod("GetPrioritySlot", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
            
             i = typeof(CEFixesPatcher).GetMethod("GetPrioritySlot");
+            harmony.Patch(h, postfix: new HarmonyMethod(i));
             // The prefix cancel returns false, so GetExcessEquipment never runs and surplus
             // equipment is never dropped.
             h = utility_holdtracker.GetMethod("GetExcessEquipment");
@@ -184,7 +185,9 @@ namespace CEFixes
             slot = null;
             return;
         }
-        public static void GetPrioritySlot(ref LoadoutSlot __result, JobGiver_UpdateLoadout __instance, ref Pawn pawn, ref object priority, ref Thing closestThing, ref int count, ref Pawn carriedBy)
+        // priority is taken as its underlying byte: Harmony hands a by-ref enum to a ref byte as it
+        // is, but writes a ref object copy back to the wrong argument.
+        public static void GetPrioritySlot(ref LoadoutSlot __result, JobGiver_UpdateLoadout __instance, ref Pawn pawn, ref byte priority, ref Thing closestThing, ref int count, ref Pawn carriedBy)
         {
             // A slot already chosen is kept unchanged.
             if (__result != null)
@@ -223,7 +226,8 @@ namespace CEFixes
                     LoadoutSlot virtualSlot = new LoadoutSlot(ammoType.ammo, compAmmo.Props.magazineSize * 3);
                     // listing is shared across ammo types, and the first type that yields a slot
                     // wins.
-                    TryGetForSlot(__instance, compInventory, listing,  virtualSlot, pawn, out priority, out closestThing, out count, out carriedBy, out LoadoutSlot slot);
+                    TryGetForSlot(__instance, compInventory, listing,  virtualSlot, pawn, out object slotPriority, out closestThing, out count, out carriedBy, out LoadoutSlot slot);
+                    priority = (byte)slotPriority;
                     if (slot != null)
                     {
                         __result = slot;
