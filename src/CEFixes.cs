@@ -36,7 +36,7 @@ namespace CEFixes
     {
         public  static Harmony harmony;
         private Type utility_holdtracker;
-        private static MethodInfo gsbtd;
+        private static MethodInfo getstoragebythingdef;
         private Type jobgiver_updateloadout;
         private Type itempriority;
         private static object none;
@@ -49,7 +49,7 @@ namespace CEFixes
         {
             harmony = new Harmony("com.example.rimworld.cefixes");
             utility_holdtracker = Type.GetType("CombatExtended.Utility_HoldTracker, CombatExtended");
-            gsbtd = utility_holdtracker.GetMethod("GetStorageByThingDef");
+            getstoragebythingdef = utility_holdtracker.GetMethod("GetStorageByThingDef");
            
             jobgiver_updateloadout = typeof(JobGiver_UpdateLoadout);
             findpickup = jobgiver_updateloadout.GetMethod("FindPickup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
@@ -91,7 +91,7 @@ namespace CEFixes
         public static Dictionary<ThingDef, Integer> GetStorageByThingDef(Pawn pawn)
         {
           // The values are mutable Integer objects. TryGetForSlot decrements them in place.
-          return (Dictionary <ThingDef, Integer>)gsbtd.Invoke(null, new object[] { pawn });
+          return (Dictionary <ThingDef, Integer>)getstoragebythingdef.Invoke(null, new object[] { pawn });
         }
         public static void FindPickup(JobGiver_UpdateLoadout jobgiver, Pawn pawn, LoadoutSlot curSlot, int findCount, out object curPriority, out Thing curThing, out Pawn curCarrier)
         {
@@ -209,9 +209,9 @@ namespace CEFixes
                 {
                     // If any loadout slot already names one of the weapon's ammo types, the
                     // loadout governs and no ammo slot is added.
-                    foreach (AmmoLink ammoType3 in compAmmo.Props.ammoSet.ammoTypes)
+                    foreach (AmmoLink ammoType in compAmmo.Props.ammoSet.ammoTypes)
                     {
-                        LoadoutSlot virtualSlot = new LoadoutSlot(ammoType3.ammo, compAmmo.Props.magazineSize * 3);
+                        LoadoutSlot virtualSlot = new LoadoutSlot(ammoType.ammo, compAmmo.Props.magazineSize * 3);
                         if (loadout.Slots.Where(s => s.isSameDef(virtualSlot)).Any())
                         {
                             return;
