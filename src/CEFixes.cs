@@ -62,25 +62,25 @@ namespace CEFixes
         {
             
 
-            var h = utility_holdtracker.GetMethod("GetExcessThing");
-            if (h == null)
+            var original = utility_holdtracker.GetMethod("GetExcessThing");
+            if (original == null)
             {
                 Log.Error("Null GetExcessThing");
             }
-            var i = typeof(CEFixesPatcher).GetMethod("GetExcessThing");
+            var patchMethod = typeof(CEFixesPatcher).GetMethod("GetExcessThing");
             // This prefix always returns false, so the original GetExcessThing never runs.
-            harmony.Patch(h, prefix: new HarmonyMethod(i));
-            h = jobgiver_updateloadout.GetMethod("GetPrioritySlot", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            harmony.Patch(original, prefix: new HarmonyMethod(patchMethod));
+            original = jobgiver_updateloadout.GetMethod("GetPrioritySlot", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
            
-            i = typeof(CEFixesPatcher).GetMethod("GetPrioritySlot");
-            harmony.Patch(h, postfix: new HarmonyMethod(i));
+            patchMethod = typeof(CEFixesPatcher).GetMethod("GetPrioritySlot");
+            harmony.Patch(original, postfix: new HarmonyMethod(patchMethod));
             // The prefix cancel returns false, so GetExcessEquipment never runs and surplus
             // equipment is never dropped.
-            h = utility_holdtracker.GetMethod("GetExcessEquipment");
+            original = utility_holdtracker.GetMethod("GetExcessEquipment");
 
             // cancel out excess equipment dropping
-            harmony.Patch(h, prefix: new HarmonyMethod(typeof(CEFixesPatcher).GetMethod("cancel")));
-            if (h == null)
+            harmony.Patch(original, prefix: new HarmonyMethod(typeof(CEFixesPatcher).GetMethod("cancel")));
+            if (original == null)
             {
                 Log.Error("Null GetExcessEquipment");
             }

@@ -14,14 +14,14 @@ namespace CEFixes
         public static void patch(Harmony harmony)
         {
 
-            var h = typeof(SuppressionUtility).GetMethod("GetRunForCoverJob", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            if (h == null)
+            var original = typeof(SuppressionUtility).GetMethod("GetRunForCoverJob", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            if (original == null)
             {
                 Log.Error("Null runforcover");
             }
-            harmony.Patch(h, prefix: new HarmonyMethod(typeof(DisableSupression).GetMethod("MaybeCancel")));
-            h = typeof(JobMaker).GetMethod("MakeJob", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, types: new Type[] { typeof(JobDef), typeof(LocalTargetInfo) }, null);
-            harmony.Patch(h, prefix: new HarmonyMethod(typeof(DisableSupression).GetMethod("MaybeCancelMakeJob")));
+            harmony.Patch(original, prefix: new HarmonyMethod(typeof(DisableSupression).GetMethod("MaybeCancel")));
+            original = typeof(JobMaker).GetMethod("MakeJob", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, types: new Type[] { typeof(JobDef), typeof(LocalTargetInfo) }, null);
+            harmony.Patch(original, prefix: new HarmonyMethod(typeof(DisableSupression).GetMethod("MaybeCancelMakeJob")));
         }
         /// <summary>
         /// Only the MakeJob(JobDef, LocalTargetInfo) overload is patched; any call to it with
