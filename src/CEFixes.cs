@@ -25,8 +25,7 @@ namespace CEFixes
 
              
 
-            CEFixesPatcher cefixespatcher = new CEFixesPatcher();
-            cefixespatcher.patch();
+            new CEFixesPatcher().patch();
 
 
         }
@@ -110,7 +109,7 @@ namespace CEFixes
         private static void TryGetForSlot(JobGiver_UpdateLoadout jobgiver,CompInventory inventory, Dictionary<ThingDef, Integer> listing, LoadoutSlot curSlot, Pawn pawn, out object priority, out Thing closestThing, out int count, out Pawn carriedBy, out LoadoutSlot slot)
         {
             Thing failThing = null;
-            var failPriority = (object)none;
+            var failPriority = none;
             Pawn failCarrier = null;
 
             int curSlotCount = curSlot.count;
@@ -281,7 +280,7 @@ namespace CEFixes
                         
                         // Get a thing to drop
                         dropCount = listing[slot.thingDef].value - n;
-                        dropThing = inv.container.FirstOrDefault((Thing t) => ((object)t.def == (object)slot.thingDef));
+                        dropThing = inv.container.FirstOrDefault((Thing t) => (t.def == slot.thingDef));
                         
                         // If no stack of that def is found in the container, the next slot is
                         // tried.
